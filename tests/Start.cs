@@ -82,7 +82,9 @@ namespace ChatWhatsApp.Tests
             return Http.PostAsync(ChatM.Cfg.BaseUrl + path, new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json")).Result;
         }
 
-        public static JArray List(string path) => JArray.Parse(Http.GetStringAsync(ChatM.Cfg.BaseUrl + path).Result);
+        public static string Get(string path) => Http.GetStringAsync(ChatM.Cfg.BaseUrl + path).Result;
+
+        public static JArray List(string path) => JArray.Parse(Get(path));
 
         /// <summary>The sends the stand-in kept for this number, after a wait for count of them.</summary>
         public static List<JToken> Sent(string to, int count)
