@@ -64,7 +64,11 @@ namespace ChatManager
             channel.QueueDeclare(queue, true, false, false, null);
             var consumer = new EventingBasicConsumer(channel);
             consumer.Received += (sender, e) =>
-                ChatM.MsgQueues.Add(JsonConvert.DeserializeObject<RabbitMsg>(Encoding.UTF8.GetString(e.Body.Span)));
+            {
+                var message = JsonConvert.DeserializeObject<RabbitMsg>(Encoding.UTF8.GetString(e.Body.Span));
+                lock (ChatM.MsgQueues)
+                    ChatM.MsgQueues.Add(message);
+            };
             channel.BasicConsume(queue, true, consumer);
         }
 

@@ -40,10 +40,11 @@ namespace ChatWhatsApp
                     foreach(var rm in ChatM.MsgQueues.Where(x => x != null).Where(x => x.Data.ChannelId == this.ToolId && x.Detail.ProcessBy == akun.Id).ToList())
                     {
                         var thisRabbit = rm;
-                        // The message is removed before it is sent. A failed removal is only
-                        // logged and sending goes on, so that message may be picked up again on
-                        // the next pass.
-                        try { ChatM.MsgQueues.Remove(rm); } catch (Exception) { Logger.Error($"OnTimerAntrian step {step} : Can't remove message queue"); }
+                        // The message is removed before it is sent. Every WhatsApp's timer drains
+                        // the queue, so one that another pass already removed is skipped. A failed
+                        // removal is only logged and sending goes on, so that message may be
+                        // picked up again on the next pass.
+                        try { lock (ChatM.MsgQueues) { if (!ChatM.MsgQueues.Remove(rm)) continue; } } catch (Exception) { Logger.Error($"OnTimerAntrian step {step} : Can't remove message queue"); }
                         step = 3; var msgQueue = thisRabbit.Data;
                         CampaignResult campaignResult = thisRabbit.Detail; Broadcast data = thisRabbit.Contact;
 

@@ -289,9 +289,8 @@ namespace ChatWhatsApp
                         Dictionary<string, object> MsgLokasi = new Dictionary<string, object>();
                         MsgLokasi.Add("lat", message.message.locationMessage.degreesLatitude);
                         MsgLokasi.Add("lng", message.message.locationMessage.degreesLongitude);
-                        // The "loc" entry takes the address, or an empty string when the combined
-                        // text is null.
-                        MsgLokasi.Add("loc", (message.message.locationMessage.name + " - " + message.message.locationMessage.address) != null ? message.message.locationMessage.address : "");
+                        // The "loc" entry is the place's name and address, joined by " - ".
+                        MsgLokasi.Add("loc", message.message.locationMessage.name + " - " + (message.message.locationMessage.address != null ? message.message.locationMessage.address : ""));
                         // The jpeg thumbnail is uploaded under the message key id when present.
                         // Otherwise "file" is null.
                         MsgLokasi.Add("file", message.message.locationMessage.jpegThumbnail != null ? (await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", message.message.locationMessage.jpegThumbnail, message.key.id, true)) : null);
@@ -429,7 +428,7 @@ namespace ChatWhatsApp
                             // with ", ". For example, items A×2 and B×1 give "A, B" and 3.
                             foreach (dynamic x in JDetail.order.items)
                             {
-                                ProdAmount += x.quantity;
+                                ProdAmount += (int)x.quantity;
                                 double amountValue = x.amount.value;
                                 double amountOffset = x.amount.offset;
                                 double harga = amountValue / amountOffset;
@@ -450,8 +449,8 @@ namespace ChatWhatsApp
 
                             MsgInteract.Add("status_order", JDetail.order.status);
 
-                            double totalAmount = JDetail.order.total_amount.value;
-                            double totalOffset = JDetail.order.total_amount.offset;
+                            double totalAmount = JDetail.total_amount.value;
+                            double totalOffset = JDetail.total_amount.offset;
                             double total_harga = totalAmount / totalOffset;
                             MsgInteract.Add("total_harga", total_harga);
                         }
