@@ -111,7 +111,8 @@ namespace ChatWhatsApp
             lock (ChatM.ListPsnRbtWa)
             {
                 var entry = ChatM.ListPsnRbtWa.FirstOrDefault(x => x != null && x.IdFrom == accountId && x.IdTo == to && pesan.Contains(x.Pesan));
-                ChatM.ListPsnRbtWa.Remove(entry);
+                if (entry != null)
+                    ChatM.ListPsnRbtWa.Remove(entry);
                 return entry;
             }
         }

@@ -24,11 +24,10 @@ namespace ChatWhatsApp.Tests
         public void IncomingMessageReachesTheBotOnlyWhenTheAccountsBotIsActive()
         {
             string toActive = Start.Number(), toInactive = Start.Number();
+            Start.Contact(Start.Arrive(11, toInactive, "conversation", "hi sales"));
             Start.Arrive(12, toActive, "conversation", "hi bot");
-            Start.Arrive(11, toInactive, "conversation", "hi sales");
 
             Start.Until(() => Start.List("bot").Any(x => (string)x["senderId"] == toActive && (string)x["text"] == "hi bot"), "the bot's message");
-            Start.Contact(Start.Arrive(11, toInactive, "conversation", "again"));
             Assert.DoesNotContain(Start.List("bot"), x => (string)x["senderId"] == toInactive);
         }
 
