@@ -37,12 +37,9 @@ namespace ChatWhatsApp
 
             ChatManagerShared.ChatM.ChatSessions chatSessionWa = JsonConvert.DeserializeObject<ChatM.ChatSessions>(waSession);
 
-            // If this account Id is already registered, the earlier instance stays in the list.
-            // The new one is still started but is never reachable from Stop, Delete or UpdateBot.
-            if (!lstWa.ContainsKey(chatSessionWa.account.Id.ToString()))
-            {
-                lstWa.Add(chatSessionWa.account.Id.ToString(), _wa);
-            }
+            // A Start for an account Id already registered replaces the earlier instance, so
+            // Stop, Delete and UpdateBot reach the one started last.
+            lstWa[chatSessionWa.account.Id.ToString()] = _wa;
 
             _wa.Start(chatSessionWa.account, waSession);
 

@@ -1,5 +1,6 @@
 using ChatManager;
 using ChatManagerShared;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace ChatWhatsApp.Tests
@@ -12,6 +13,10 @@ namespace ChatWhatsApp.Tests
         [Fact]
         public void StopClosesTheAccountsSessionWhileTheOthersGoOn()
         {
+            Program.Command("Stop {\"Id\":14}");
+            // Started again, as a host restarts an account: Stop reaches the new session.
+            Program.Plugins[14].Start(JsonConvert.SerializeObject(new ChatM.ChatSessions { account = ChatM.Accounts.Single(x => x.Id == 14) }));
+            Start.Until(() => WhatsApp._lstUser.ContainsKey("14"), "the session open again");
             Program.Command("Stop {\"Id\":14}");
 
             Assert.False(WhatsApp._lstUser.ContainsKey("14"));
