@@ -193,7 +193,7 @@ namespace ChatWhatsApp
                                             // and a card becomes only its image.
                                             foreach (dynamic i in d.payload.items)
                                             {
-                                                itemText = "- " + i.title.ToString() + "\n" + i.subtitle.ToString() + "\n" + i.imageUrl.ToString() + "\n";
+                                                itemText = "- " + i.title.ToString() + "\n" + i.subtitle?.ToString() + "\n" + i.imageUrl?.ToString() + "\n";
                                                 finalText += (finalText == "" ? itemText : ("\n" + itemText));
                                             }
                                             if (finalText != "")

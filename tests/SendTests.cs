@@ -82,6 +82,7 @@ namespace ChatWhatsApp.Tests
             { "video", "{\"videoUrl\":\"http://127.0.0.1:3000/file/v.mp4\"}", "video", "http://127.0.0.1:3000/file/v.mp4" },
             { "file", "{\"fileUrl\":\"http://127.0.0.1:3000/file/r.pdf\",\"title\":\"report.pdf\"}", "pdf", "http://127.0.0.1:3000/file/r.pdf|report" },
             { "carousel", "{\"items\":[{\"title\":\"Tea\",\"subtitle\":\"Hot\",\"imageUrl\":\"t.png\"},{\"title\":\"Cake\",\"subtitle\":\"Sweet\",\"imageUrl\":\"c.png\"}]}", "text", "Helper: \n- Tea\nHot\nt.png\n\n- Cake\nSweet\nc.png\n" },
+            { "carousel", "{\"items\":[{\"title\":\"Tea\"}]}", "text", "Helper: \n- Tea\n\n\n" },
             { "card", "{\"imageUrl\":\"http://127.0.0.1:3000/file/card.png\"}", "image", "http://127.0.0.1:3000/file/card.png" },
             { "location", "{\"address\":\"Monas\",\"latitude\":-6.2,\"longitude\":106.8}", "text", "Helper: https://maps.google.com/maps?q=-6.2,106.8&z=20" },
             { "choice", "{\"text\":\"Pick\",\"options\":[{\"label\":\"Tea\",\"value\":\"1\"},{\"label\":\"Cake\",\"value\":\"2\"}]}", "text", "Helper: Pick\n- Tea\n    ketik \"1\"\n- Cake\n    ketik \"2\"" },
