@@ -99,7 +99,7 @@ namespace ChatWhatsApp
                     // contact list, 14 interactive and 15 poll. Text and any unlisted type fall
                     // back to 1. The interactive branch below can reset this to 1.
                     Detail.BodyType = (tipeMsg == "audioMessage") ? 2 : (tipeMsg == "imageMessage") ? 3 : 
-                        (tipeMsg == "videoMessage") ? 4 : (tipeMsg == "documentMessage") ? 5 :
+                        (tipeMsg == "videoMessage") ? 4 : (tipeMsg == "documentMessage" || tipeMsg == "documentWithCaptionMessage") ? 5 :
                         (tipeMsg == "stickerMessage") ? 7 : (tipeMsg == "locationMessage") ? 9 : (tipeMsg == "orderMessage") ? 10 : (tipeMsg == "productMessage") ? 11 :
                         (tipeMsg == "contactMessage") ? 12 : (tipeMsg == "contactsArrayMessage") ? 13 : (tipeMsg == "interactiveMessage") ? 14 : (tipeMsg == "pollCreationMessageV3") ? 15 : 1;
                     // By default BodyText is just the message id. Replies turn it into

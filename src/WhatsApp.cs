@@ -208,9 +208,9 @@ namespace ChatWhatsApp
                     Detail.Subject = "";
                     // The type is chosen by tipeMsg in this fixed order. Any value not listed,
                     // including "conversation" and "extendedTextMessage", falls through to ACText.
-                    // "documentWithCaptionMessage" is not listed, so it also falls to ACText here.
-                    // Its file body comes from the download step at line 457.
-                    Detail.BodyType = tipeMsg == "audioMessage" ? (int)ChatM.EBodyType.ACAudio : tipeMsg == "imageMessage" ? (int)ChatM.EBodyType.ACPhoto : tipeMsg == "videoMessage" ? (int)ChatM.EBodyType.ACVideo : tipeMsg == "documentMessage" ? (int)ChatM.EBodyType.ACDocument : tipeMsg == "stickerMessage" ? (int)ChatM.EBodyType.ACSticker : tipeMsg == "locationMessage" ? (int)ChatM.EBodyType.ACLocation : tipeMsg == "orderMessage" ? (int)ChatM.EBodyType.ACOrder : tipeMsg == "productMessage" ? (int)ChatM.EBodyType.ACProduct : tipeMsg == "contactMessage" ? (int)ChatM.EBodyType.ACContact : tipeMsg == "contactsArrayMessage" ? (int)ChatM.EBodyType.ACContactArray : tipeMsg == "interactiveMessage" ? (int)ChatM.EBodyType.ACInteractive : tipeMsg == "pollCreationMessageV3" ? (int)ChatM.EBodyType.ACPolling : (int)ChatM.EBodyType.ACText;
+                    // "documentWithCaptionMessage" is a document too; its file body comes from the
+                    // download step below.
+                    Detail.BodyType = tipeMsg == "audioMessage" ? (int)ChatM.EBodyType.ACAudio : tipeMsg == "imageMessage" ? (int)ChatM.EBodyType.ACPhoto : tipeMsg == "videoMessage" ? (int)ChatM.EBodyType.ACVideo : tipeMsg == "documentMessage" || tipeMsg == "documentWithCaptionMessage" ? (int)ChatM.EBodyType.ACDocument : tipeMsg == "stickerMessage" ? (int)ChatM.EBodyType.ACSticker : tipeMsg == "locationMessage" ? (int)ChatM.EBodyType.ACLocation : tipeMsg == "orderMessage" ? (int)ChatM.EBodyType.ACOrder : tipeMsg == "productMessage" ? (int)ChatM.EBodyType.ACProduct : tipeMsg == "contactMessage" ? (int)ChatM.EBodyType.ACContact : tipeMsg == "contactsArrayMessage" ? (int)ChatM.EBodyType.ACContactArray : tipeMsg == "interactiveMessage" ? (int)ChatM.EBodyType.ACInteractive : tipeMsg == "pollCreationMessageV3" ? (int)ChatM.EBodyType.ACPolling : (int)ChatM.EBodyType.ACText;
                     // For ACText, Body is set only when message.messageType is
                     // "extendedTextMessage" or "conversation". For any other messageType, Body is
                     // left unset.

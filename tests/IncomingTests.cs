@@ -53,6 +53,7 @@ namespace ChatWhatsApp.Tests
             string image = Start.Arrive(11, from, "imageMessage", new { url = file, mimetype = "image/jpeg", caption = "look" });
             string document = Start.Arrive(11, from, "documentMessage", new { url = file, mimetype = "application/pdf", fileName = "report.pdf" });
             string lost = Start.Arrive(11, from, "imageMessage", new { url = file + ".gone", mimetype = "image/jpeg" });
+            string captioned = Start.Arrive(11, from, "documentWithCaptionMessage", new { message = new { documentMessage = new { url = file, fileName = "memo.pdf", caption = "read this" } } });
 
             var imageRecord = Start.Contact(image);
             Assert.Equal((3, "look"), (imageRecord.Detail.BodyType, imageRecord.Data.Body));
@@ -63,6 +64,8 @@ namespace ChatWhatsApp.Tests
             var documentRecord = Start.Contact(document);
             Assert.Equal(5, documentRecord.Detail.BodyType);
             Assert.Equal("report.pdf", (string)JObject.Parse(documentRecord.Detail.Body)["OriginalName"]);
+            var captionedRecord = Start.Contact(captioned);
+            Assert.Equal((5, "read this", "memo.pdf"), (captionedRecord.Detail.BodyType, captionedRecord.Data.Body, (string)JObject.Parse(captionedRecord.Detail.Body)["OriginalName"]));
 
             var placeholder = JObject.Parse(Start.Contact(lost).Detail.Body);
             Assert.EndsWith("image-not-found.jpg", (string)placeholder["Filename"]);

@@ -68,10 +68,15 @@ namespace ChatWhatsApp.Tests
         public void MessageSentFromThePhoneIsReportedWithoutAgent()
         {
             string to = Start.Number();
+            string toDocument = Start.Number(), file = Path.GetTempFileName();
+            File.WriteAllText(file, "memo bytes");
             Start.Arrive(11, to, "conversation", "sent from the phone", fromMe: true);
+            Start.Arrive(11, toDocument, "documentWithCaptionMessage", new { message = new { documentMessage = new { url = file, fileName = "memo.pdf", caption = "read this" } } }, fromMe: true);
 
             var echo = Echo(to);
             Assert.Equal(("0", 0L, "sent from the phone", "Sales"), (echo.Detail.Note, echo.Data.Id, echo.Detail.Body, echo.Data.ChannelNm));
+            var document = Echo(toDocument);
+            Assert.Equal((5, "read this", "memo.pdf"), (document.Detail.BodyType, document.Data.Body, (string)JObject.Parse(document.Detail.Body)["OriginalName"]));
         }
 
         public static TheoryData<string, string, string, string> BotReplies => new TheoryData<string, string, string, string>
