@@ -201,9 +201,7 @@ namespace ChatWhatsApp
                                 Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + message.message.interactiveMessage.contextInfo.StanzaId;
                             }
                             break;
-                        // For this tipeMsg, reply detection reads the contextInfo of
-                        // pollCreationMessageV3.
-                        case "messageContextInfo":
+                        case "pollCreationMessageV3":
                             if (message.message.pollCreationMessageV3.contextInfo != null && message.message.pollCreationMessageV3.contextInfo.QuotedMessage != null)
                             {
                                 isReply = true;
@@ -384,27 +382,26 @@ namespace ChatWhatsApp
                             Detail.BodyType = 1;
                             Detail.Body = (message.message.interactiveMessage.body == null) ? "Status: " + JDetail.order.status : "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text;
                             Logger.Debug("From : " + message.id.Split('@')[0] + " - " + Detail.Body);
-                            // Only the first matching status is swapped for a localization key,
-                            // and the order of checks decides which one. Any body text after the
-                            // newline is kept. An unmatched status stays as the literal "Status:
-                            // ..." text.
-                            if (Detail.Body.Contains("preparing to ship"))
+                            // The status line alone decides which localization key replaces it.
+                            // Any body text after the newline is kept. An unmatched status stays
+                            // as the literal "Status: ..." text.
+                            if (Detail.Body.StartsWith("Status: preparing to ship"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: preparing to ship", "Site.Inbox.StatusPreparing");
                             }
-                            else if (Detail.Body.Contains("payment requested"))
+                            else if (Detail.Body.StartsWith("Status: payment requested"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: payment requested", "Site.Inbox.StatusPayRequest");
                             }
-                            else if (Detail.Body.Contains("shipped"))
+                            else if (Detail.Body.StartsWith("Status: shipped"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: shipped", "Site.Inbox.StatusShipped");
                             }
-                            else if (Detail.Body.Contains("delivered"))
+                            else if (Detail.Body.StartsWith("Status: delivered"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: delivered", "Site.Inbox.StatusDelivered");
                             }
-                            else if (Detail.Body.Contains("canceled"))
+                            else if (Detail.Body.StartsWith("Status: canceled"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: canceled", "Site.Inbox.StatusCanceled");
                             }
@@ -417,11 +414,11 @@ namespace ChatWhatsApp
                             Detail.BodyType = 1;
                             Detail.Body = (message.message.interactiveMessage.body == null) ? "Payment: " + JDetail.payment_status : "Payment: " + JDetail.payment_status + "\n" + message.message.interactiveMessage.body.text;
                             Logger.Debug("From : " + message.id.Split('@')[0] + " - " + Detail.Body);
-                            if (Detail.Body.Contains("paid"))
+                            if (Detail.Body.StartsWith("Payment: paid"))
                             {
                                 Detail.Body = Detail.Body.Replace("Payment: paid", "Site.Inbox.PaymentPaid");
                             }
-                            else if (Detail.Body.Contains("pending"))
+                            else if (Detail.Body.StartsWith("Payment: pending"))
                             {
                                 Detail.Body = Detail.Body.Replace("Payment: pending", "Site.Inbox.PaymentPending");
                             }

@@ -188,7 +188,7 @@ namespace ChatWhatsApp
                                 Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + message.message.interactiveMessage.contextInfo.StanzaId;
                             }
                             break;
-                        case "messageContextInfo":
+                        case "pollCreationMessageV3":
                             if (message.message.pollCreationMessageV3.contextInfo != null && message.message.pollCreationMessageV3.contextInfo.QuotedMessage != null)
                             {
                                 isReply = true;
@@ -470,26 +470,25 @@ namespace ChatWhatsApp
                             Detail.Body = message.message.interactiveMessage.body != null ? "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text : "Status: " + JDetail.order.status;
                             Logger.Debug("Send to : " + message.id.Split('@')[0] + " - " + Detail.Body);
 
-                            // The checks run from most to least specific, and only the first match
-                            // is replaced. The body text that follows the status line can also
-                            // contain these words, so it can trigger a match.
-                            if (Detail.Body.Contains("preparing to ship"))
+                            // Only the status line is matched, so the body text that follows it
+                            // can't pick the branch.
+                            if (Detail.Body.StartsWith("Status: preparing to ship"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: preparing to ship", "Site.Inbox.StatusPreparing");
                             }
-                            else if (Detail.Body.Contains("payment requested"))
+                            else if (Detail.Body.StartsWith("Status: payment requested"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: payment requested", "Site.Inbox.StatusPayRequest");
                             }
-                            else if (Detail.Body.Contains("shipped"))
+                            else if (Detail.Body.StartsWith("Status: shipped"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: shipped", "Site.Inbox.StatusShipped");
                             }
-                            else if (Detail.Body.Contains("delivered"))
+                            else if (Detail.Body.StartsWith("Status: delivered"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: delivered", "Site.Inbox.StatusDelivered");
                             }
-                            else if (Detail.Body.Contains("canceled"))
+                            else if (Detail.Body.StartsWith("Status: canceled"))
                             {
                                 Detail.Body = Detail.Body.Replace("Status: canceled", "Site.Inbox.StatusCanceled");
                             }
@@ -504,13 +503,12 @@ namespace ChatWhatsApp
                             Detail.Body = message.message.interactiveMessage.body != null ? "Payment: " + JDetail.payment_status + "\n" + message.message.interactiveMessage.body.text : "Payment: " + JDetail.payment_status;
                             Logger.Debug("Send to : " + message.id.Split('@')[0] + " - " + Detail.Body);
 
-                            // A body containing "paid" anywhere, including in the trailing body
-                            // text, takes this branch first.
-                            if (Detail.Body.Contains("paid"))
+                            // Only the status line is matched, not the trailing body text.
+                            if (Detail.Body.StartsWith("Payment: paid"))
                             {
                                 Detail.Body = Detail.Body.Replace("Payment: paid", "Site.Inbox.PaymentPaid");
                             }
-                            else if (Detail.Body.Contains("pending"))
+                            else if (Detail.Body.StartsWith("Payment: pending"))
                             {
                                 Detail.Body = Detail.Body.Replace("Payment: pending", "Site.Inbox.PaymentPending");
                             }
