@@ -365,7 +365,7 @@ namespace ChatWhatsApp
         public SenderKeyDistributionMessage senderKeyDistributionMessage { get; set; }
         public ExtendedTextMessage extendedTextMessage { get; set; }
         public DocumentWithCaptionMessage documentWithCaptionMessage { get; set; }
-        public NotMe_MessageContextInfo messageContextInfo { get; set; }
+        public MessageContextInfo messageContextInfo { get; set; }
     }
     /// <summary>
     /// One incoming message. Both text and message.conversation can carry plain text, so callers
@@ -580,7 +580,7 @@ namespace ChatWhatsApp
     public class SenderKeyDistributionMessage
     {
     }
-    public class NotMe_MessageContextInfo
+    public class MessageContextInfo
     {
         public DeviceListMetadata deviceListMetadata { get; set; }
     }
