@@ -94,14 +94,12 @@ namespace ChatWhatsApp
                     // Only document-with-caption, image and video messages have a caption. All
                     // other types get an empty Body here.
                     Data.Body = (tipeMsg == "documentWithCaptionMessage") ? message.message.documentWithCaptionMessage.message.documentMessage.caption : (tipeMsg == "imageMessage") ? message.message.imageMessage.caption : (tipeMsg == "videoMessage") ? message.message.videoMessage.caption : "";
-                    // Numeric body-type codes are read by the inbox: 2 audio, 3 image, 4 video, 5
-                    // document, 7 sticker, 9 location, 10 order, 11 product, 12 contact, 13
-                    // contact list, 14 interactive and 15 poll. Text and any unlisted type fall
-                    // back to 1. The interactive branch below can reset this to 1.
-                    Detail.BodyType = (tipeMsg == "audioMessage") ? 2 : (tipeMsg == "imageMessage") ? 3 : 
-                        (tipeMsg == "videoMessage") ? 4 : (tipeMsg == "documentMessage" || tipeMsg == "documentWithCaptionMessage") ? 5 :
-                        (tipeMsg == "stickerMessage") ? 7 : (tipeMsg == "locationMessage") ? 9 : (tipeMsg == "orderMessage") ? 10 : (tipeMsg == "productMessage") ? 11 :
-                        (tipeMsg == "contactMessage") ? 12 : (tipeMsg == "contactsArrayMessage") ? 13 : (tipeMsg == "interactiveMessage") ? 14 : (tipeMsg == "pollCreationMessageV3") ? 15 : 1;
+                    // The inbox reads these body types. Text and any unlisted type fall back to
+                    // ACText. The interactive branch below can reset this to ACText.
+                    Detail.BodyType = (tipeMsg == "audioMessage") ? (int)ChatM.EBodyType.ACAudio : (tipeMsg == "imageMessage") ? (int)ChatM.EBodyType.ACPhoto : 
+                        (tipeMsg == "videoMessage") ? (int)ChatM.EBodyType.ACVideo : (tipeMsg == "documentMessage" || tipeMsg == "documentWithCaptionMessage") ? (int)ChatM.EBodyType.ACDocument :
+                        (tipeMsg == "stickerMessage") ? (int)ChatM.EBodyType.ACSticker : (tipeMsg == "locationMessage") ? (int)ChatM.EBodyType.ACLocation : (tipeMsg == "orderMessage") ? (int)ChatM.EBodyType.ACOrder : (tipeMsg == "productMessage") ? (int)ChatM.EBodyType.ACProduct :
+                        (tipeMsg == "contactMessage") ? (int)ChatM.EBodyType.ACContact : (tipeMsg == "contactsArrayMessage") ? (int)ChatM.EBodyType.ACContactArray : (tipeMsg == "interactiveMessage") ? (int)ChatM.EBodyType.ACInteractive : (tipeMsg == "pollCreationMessageV3") ? (int)ChatM.EBodyType.ACPolling : (int)ChatM.EBodyType.ACText;
                     // By default BodyText is just the message id. Replies turn it into
                     // "id[-|<=IdAlias=>|-]quotedId"; for example, "ABC" replying to "XYZ" gives
                     // "ABC[-|<=IdAlias=>|-]XYZ".
@@ -377,9 +375,9 @@ namespace ChatWhatsApp
                             // "preparing_to_ship" matches the phrases tested below.
                             string bodyData = JDetail.order.status;
                             JDetail.order.status = (bodyData.Contains("_")) ? bodyData.Replace("_", " ") : JDetail.order.status;
-                            // Status updates are shown as plain text, which overrides body type
-                            // 14.
-                            Detail.BodyType = 1;
+                            // Status updates are shown as plain text, which overrides
+                            // ACInteractive.
+                            Detail.BodyType = (int)ChatM.EBodyType.ACText;
                             Detail.Body = (message.message.interactiveMessage.body == null) ? "Status: " + JDetail.order.status : "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text;
                             Logger.Debug("From : " + message.id.Split('@')[0] + " - " + Detail.Body);
                             // The status line alone decides which localization key replaces it.
@@ -411,7 +409,7 @@ namespace ChatWhatsApp
                             // "captured" is displayed as paid. Other payment states pass through
                             // unchanged.
                             JDetail.payment_status = (JDetail.payment_status == "captured") ? "paid" : JDetail.payment_status;
-                            Detail.BodyType = 1;
+                            Detail.BodyType = (int)ChatM.EBodyType.ACText;
                             Detail.Body = (message.message.interactiveMessage.body == null) ? "Payment: " + JDetail.payment_status : "Payment: " + JDetail.payment_status + "\n" + message.message.interactiveMessage.body.text;
                             Logger.Debug("From : " + message.id.Split('@')[0] + " - " + Detail.Body);
                             if (Detail.Body.StartsWith("Payment: paid"))
@@ -425,13 +423,13 @@ namespace ChatWhatsApp
                         }
                         else if (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name == "payment_method")
                         {
-                            Detail.BodyType = 1;
+                            Detail.BodyType = (int)ChatM.EBodyType.ACText;
                             Detail.Body = "Site.Inbox.OrderConfirm";
                             Logger.Debug("From : " + message.id.Split('@')[0] + " - Order confirmed");
                         }
                         // For the review_order, payment_status and payment_method buttons, the map
                         // holds only currency and reference id. Other button names produce the
-                        // same two-key map with the body type left at 14.
+                        // same two-key map with the body type left at ACInteractive.
                         Data.BodyHtml = JsonConvert.SerializeObject(MsgLokasi);
                     }
                     else if (tipeMsg == "pollCreationMessageV3")
@@ -517,9 +515,9 @@ namespace ChatWhatsApp
                     {
                         Detail.Body = message.message.conversation;
                     }
-                    // Status 11 marks a reply and 1 marks a normal incoming message. The consumer
+                    // ACReply marks a reply and ACDelivered a normal incoming message. The consumer
                     // relies on these two codes.
-                    Detail.Status = (isReply == true) ? 11 : 1;
+                    Detail.Status = isReply ? (int)ChatM.ECampaignStatus.ACReply : (int)ChatM.ECampaignStatus.ACDelivered;
                     Detail.Tags = "";
                     Detail.IsRead = 0;
                     Detail.ReadDate = null;
