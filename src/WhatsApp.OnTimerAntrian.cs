@@ -133,23 +133,18 @@ namespace ChatWhatsApp
                                     case "text":
                                         if (d.payload.text != null)
                                         {
-                                            #region k
                                             await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": " + d.payload.text.ToString(), thisRabbit.ToId, "", "text");
-                                            #endregion
                                         }
                                         break;
                                     case "image":
                                         if (d.payload.imageUrl != null)
                                         {
-                                            #region k
                                             await sendMessage(campaignResult.ProcessBy.ToString(), d.payload.imageUrl.ToString(), thisRabbit.ToId, "", "image");
-                                            #endregion
                                         }
                                         break;
                                     case "audio":
                                         if (d.payload.audioUrl != null)
                                         {
-                                            #region k
                                             // The audio type passed to sendMessage is whatever
                                             // follows the last '.' in the URL. For example,
                                             // ".../a.b/voice.ogg" gives "ogg", and a URL with no
@@ -157,29 +152,24 @@ namespace ChatWhatsApp
                                             var fileName = d.payload.audioUrl.ToString().Split('.');
                                             var ext = fileName[fileName.Length - 1];
                                             await sendMessage(campaignResult.ProcessBy.ToString(), d.payload.audioUrl.ToString(), thisRabbit.ToId, "", ext);
-                                            #endregion
                                         }
                                         break;
                                     case "video":
                                         if (d.payload.videoUrl != null)
                                         {
-                                            #region k
                                             await sendMessage(campaignResult.ProcessBy.ToString(), d.payload.videoUrl.ToString(), thisRabbit.ToId, "", "video");
-                                            #endregion
                                         }
                                         break;
                                     case "file":
                                         if (d.payload.fileUrl != null && d.payload.title != null)
                                         {
                                             string title = d.payload.title.ToString();
-                                            #region k
                                             var fileName = title.Split('.');
                                             var ext = fileName[fileName.Length - 1];
                                             // The name sent is the title up to the first ".ext".
                                             // For example, "report.pdf" gives ext "pdf" and name
                                             // "report".
                                             await sendMessage(campaignResult.ProcessBy.ToString(), d.payload.fileUrl.ToString(), thisRabbit.ToId, "", ext, title.Split("." + ext)[0]);
-                                            #endregion
                                         }
                                         break;
                                     case "carousel":
@@ -198,18 +188,14 @@ namespace ChatWhatsApp
                                             }
                                             if (finalText != "")
                                             {
-                                                #region k
                                                 await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": \n" + finalText, thisRabbit.ToId, "", "text");
-                                                #endregion
                                             }
                                         }
                                         break;
                                     case "card":
                                         if (d.payload.imageUrl != null)
                                         {
-                                            #region k
                                             await sendMessage(campaignResult.ProcessBy.ToString(), d.payload.imageUrl.ToString(), thisRabbit.ToId, "", "image");
-                                            #endregion
                                         }
                                         break;
                                     case "location":
@@ -242,9 +228,7 @@ namespace ChatWhatsApp
                                             }
                                             if (finalText != "")
                                             {
-                                                #region k
                                                 await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": " + d.payload.text.ToString() + "\n" + finalText, thisRabbit.ToId, "", "text");
-                                                #endregion
                                             }
                                         }
                                         break;
@@ -290,10 +274,7 @@ namespace ChatWhatsApp
                             }
                             if (campaignResult.Body != "")
                             {
-                                #region k
                                 await sendMessage(campaignResult.ProcessBy.ToString(), (imageCarousel != "" ? imageCarousel : campaignResult.Body), thisRabbit.ToId, "", "text");
-
-                                #endregion
                             }
                             // Body is cleared on the shared CampaignResult, so the check below
                             // always passes whenever there are attachments. Attachments are logged
@@ -328,30 +309,22 @@ namespace ChatWhatsApp
                                             case "png":
                                             case "jpg":
                                             case "jpeg":
-                                                #region k
                                                 await sendMessage(campaignResult.ProcessBy.ToString(), attachment.Filename, thisRabbit.ToId, attachment.Caption, "image");
-                                                #endregion
                                                 break;
                                             case "mp4":
-                                                #region k
                                                 await sendMessage(campaignResult.ProcessBy.ToString(), attachment.Filename, thisRabbit.ToId, attachment.Caption,
                                                  "video", attachment.Name.Split("." + ext)[0]);
-                                                #endregion
                                                 break;
                                             default:
                                                 if (attachment.Name == "[-|<=WhatsApp=>|-]")
                                                 {
-                                                    #region k
                                                     await sendMessage(campaignResult.ProcessBy.ToString(), attachment.Filename, thisRabbit.ToId, attachment.Caption,
                                                         ext, attachment.Filename.Split("." + ext)[0]);
-                                                    #endregion
                                                 }
                                                 else
                                                 {
-                                                    #region k
                                                     await sendMessage(campaignResult.ProcessBy.ToString(), attachment.Filename, thisRabbit.ToId, attachment.Caption,
                                                     ext, attachment.Name);
-                                                    #endregion
                                                 }
                                                 break;
                                         }
