@@ -37,16 +37,15 @@ namespace ChatWhatsApp
                 {
                     // ToList() takes a snapshot, so removing items from MsgQueues inside the loop
                     // does not break the enumeration.
-                    foreach(var rm in ChatM.MsgQueues.Where(x => x != null).Where(x => x.Data.ChannelId == this.ToolId && x.Detail.ProcessBy == akun.Id).ToList())
+                    foreach(var thisRabbit in ChatM.MsgQueues.Where(x => x != null).Where(x => x.Data.ChannelId == this.ToolId && x.Detail.ProcessBy == akun.Id).ToList())
                     {
-                        var thisRabbit = rm;
                         // The message is removed before it is sent. Every WhatsApp's timer drains
                         // the queue, so one that another pass already removed is skipped. A failed
                         // removal is only logged and sending goes on, so that message may be
                         // picked up again on the next pass.
-                        try { lock (ChatM.MsgQueues) { if (!ChatM.MsgQueues.Remove(rm)) continue; } } catch (Exception) { Logger.Error($"OnTimerAntrian step {step} : Can't remove message queue"); }
+                        try { lock (ChatM.MsgQueues) { if (!ChatM.MsgQueues.Remove(thisRabbit)) continue; } } catch (Exception) { Logger.Error($"OnTimerAntrian step {step} : Can't remove message queue"); }
                         step = 3; var msgQueue = thisRabbit.Data;
-                        CampaignResult campaignResult = thisRabbit.Detail; Broadcast data = thisRabbit.Contact;
+                        CampaignResult campaignResult = thisRabbit.Detail;
 
                         step = 5;
                         List<string> body = new List<string>() { campaignResult.Body };
@@ -97,7 +96,7 @@ namespace ChatWhatsApp
                                 IdAgent = thisRabbit.Detail.Note == null ? "0" : thisRabbit.Detail.Note,
                                 IdPesan = msgQueue.Id,
                                 Pesan = campaignResult.Body,
-                                dariCRM = (thisRabbit.Source == "OutboxCRM" ? true : false)
+                                dariCRM = thisRabbit.Source == "OutboxCRM"
                             });
                             if(filePesan.Count() > 0)
                             {
@@ -110,7 +109,7 @@ namespace ChatWhatsApp
                                         IdAgent = thisRabbit.Detail.Note == null ? "0" : thisRabbit.Detail.Note,
                                         IdPesan = msgQueue.Id,
                                         Pesan = pesan,
-                                        dariCRM = (thisRabbit.Source == "OutboxCRM" ? true : false)
+                                        dariCRM = thisRabbit.Source == "OutboxCRM"
                                     });
                                 }
                             }
@@ -133,7 +132,7 @@ namespace ChatWhatsApp
                                     case "text":
                                         if (d.payload.text != null)
                                         {
-                                            await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": " + d.payload.text.ToString(), thisRabbit.ToId, "", "text");
+                                            await sendMessage(campaignResult.ProcessBy.ToString(), a.BotName + ": " + d.payload.text.ToString(), thisRabbit.ToId, "", "text");
                                         }
                                         break;
                                     case "image":
@@ -188,7 +187,7 @@ namespace ChatWhatsApp
                                             }
                                             if (finalText != "")
                                             {
-                                                await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": \n" + finalText, thisRabbit.ToId, "", "text");
+                                                await sendMessage(campaignResult.ProcessBy.ToString(), a.BotName + ": \n" + finalText, thisRabbit.ToId, "", "text");
                                             }
                                         }
                                         break;
@@ -207,7 +206,7 @@ namespace ChatWhatsApp
                                             // address is required by the check but is not sent.
                                             string addressMap = "https://maps.google.com/maps?q={0},{1}&z=20";
                                             string coordinat = string.Format(addressMap, d.payload.latitude.ToString(), d.payload.longitude.ToString());
-                                            await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": " + coordinat, thisRabbit.ToId, "", "text");
+                                            await sendMessage(campaignResult.ProcessBy.ToString(), a.BotName + ": " + coordinat, thisRabbit.ToId, "", "text");
                                         }
                                         break;
                                     case "choice":
@@ -221,14 +220,14 @@ namespace ChatWhatsApp
                                             // read without a null check.
                                             foreach (dynamic i in d.payload.options)
                                             {
-                                                string itemText = "- " + ((string)i.label.ToString()) + "\n";
+                                                string itemText = "- " + i.label.ToString() + "\n";
                                                 string value = "    ketik \"{0}\"";
-                                                eachText = itemText + "" + string.Format(value, i.value.ToString());
+                                                eachText = itemText + string.Format(value, i.value.ToString());
                                                 finalText += (finalText == "" ? eachText : ("\n" + eachText));
                                             }
                                             if (finalText != "")
                                             {
-                                                await sendMessage(campaignResult.ProcessBy.ToString(), "" + a.BotName + ": " + d.payload.text.ToString() + "\n" + finalText, thisRabbit.ToId, "", "text");
+                                                await sendMessage(campaignResult.ProcessBy.ToString(), a.BotName + ": " + d.payload.text.ToString() + "\n" + finalText, thisRabbit.ToId, "", "text");
                                             }
                                         }
                                         break;
@@ -263,7 +262,7 @@ namespace ChatWhatsApp
                                     IdAgent = thisRabbit.Detail.Note == null ? "0" : (imageCarousel != "" ? thisRabbit.Detail.Note+"[-{=||=}-]": thisRabbit.Detail.Note),
                                     IdPesan = msgQueue.Id,
                                     Pesan = campaignResult.Body == "" ? filePesan.FirstOrDefault() : (imageCarousel != "" ? imageCarousel : campaignResult.Body),
-                                    dariCRM = (thisRabbit.Source == "OutboxCRM" ? true : false)
+                                    dariCRM = thisRabbit.Source == "OutboxCRM"
                                 });
                             }
                             if(filePesan.Count() > 0)
@@ -289,7 +288,7 @@ namespace ChatWhatsApp
                                     IdAgent = thisRabbit.Detail.Note == null ? "0" : thisRabbit.Detail.Note,
                                     IdPesan = msgQueue.Id,
                                     Pesan = "[-|<=WhatsApp=>|-]",
-                                    dariCRM = (thisRabbit.Source == "OutboxCRM" ? true : false)
+                                    dariCRM = thisRabbit.Source == "OutboxCRM"
                                 });
                                 step = 13;
                                 foreach (var attachment in attachments)

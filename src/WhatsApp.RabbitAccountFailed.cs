@@ -117,8 +117,6 @@ namespace ChatWhatsApp
                     // Cmd "Account" with Source "Failed" marks this record as a failed send for
                     // the dashboard consumer.
                     rx.Source = "Failed";
-                    rx.SenderId = rx.SenderId != null ? rx.SenderId :null;
-                    rx.SenderName = rx.SenderName != null ? rx.SenderName : null;
                     rx.ToId = to;
                     rx.ToName = null;
                     rx.Data = campaign;

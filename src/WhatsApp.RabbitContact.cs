@@ -265,8 +265,8 @@ namespace ChatWhatsApp
                     else if (tipeMsg == "productMessage")
                     {
                         ChatM.Produk TDetail = new ChatM.Produk();
-                        var mimeType = (string)message.message.productMessage.product.productImage.mimetype;
-                        var fileBase64 = (string)message.message.productMessage.product.productImage.jpegThumbnail;
+                        var mimeType = message.message.productMessage.product.productImage.mimetype;
+                        var fileBase64 = message.message.productMessage.product.productImage.jpegThumbnail;
                         // The base64 is decoded here, and malformed input throws before the upload
                         // is attempted.
                         var fileBytes = Convert.FromBase64String(fileBase64);
@@ -291,14 +291,11 @@ namespace ChatWhatsApp
                     }
                     else if (tipeMsg == "contactsArrayMessage")
                     {
-                        var listVcard = message.message.contactsArrayMessage.contacts.Select<ContactMessage, string>((ContactMessage x) => x.vcard);
+                        var listVcard = message.message.contactsArrayMessage.contacts.Select(x => x.vcard);
                         // BodyHtml is a JSON array of all vCards, then the "[-<=|[]|=>-]"
                         // separator, then the display name of the first contact only. The contacts
                         // list must hold at least one entry.
-                        Data.BodyHtml = JsonConvert.SerializeObject(listVcard) + "[-<=|[]|=>-]" + string.Join(",", new[]
-                                        {
-                                            message.message.contactsArrayMessage.contacts[0].displayName,
-                                        });
+                        Data.BodyHtml = JsonConvert.SerializeObject(listVcard) + "[-<=|[]|=>-]" + message.message.contactsArrayMessage.contacts[0].displayName;
                     }
                     else if (tipeMsg == "interactiveMessage")
                     {

@@ -365,7 +365,7 @@ namespace ChatWhatsApp
                         var lstVcard = message.message.contactsArrayMessage.contacts.Select(x => x.vcard);
 
                         if (!dariCRM)
-                            Data.BodyHtml = JsonConvert.SerializeObject(lstVcard) + "[-<=|[]|=>-]" + (string.Join(",", message.message.contactsArrayMessage.contacts[0].displayName));
+                            Data.BodyHtml = JsonConvert.SerializeObject(lstVcard) + "[-<=|[]|=>-]" + message.message.contactsArrayMessage.contacts[0].displayName;
                     }
                     else if (Detail.BodyType == (int)ChatM.EBodyType.ACInteractive)
                     {
@@ -644,7 +644,6 @@ namespace ChatWhatsApp
                     LstQueue.Cmd = "Account";
                     LstQueue.Source = "Success";
                     LstQueue.SenderId = LstQueue.SenderId != null ? LstQueue.SenderId : message.token;
-                    LstQueue.SenderName = LstQueue.SenderName != null ? LstQueue.SenderName : null;
                     LstQueue.ToId = Phone;
                     LstQueue.ToName = grp.data != null ? grp.data.subject : null;
                     LstQueue.Data = Data;
