@@ -45,7 +45,7 @@ namespace ChatWhatsApp
                 {
                     // The sender id is the part of the logged-in user's id before the first ':'.
                     // When the account is not in _lstUser, the sender id falls back to
-                    // message.token at line 551.
+                    // message.token below.
                     if (_lstUser.ContainsKey(account.Id.ToString()))
                     {
                         LstQueue.SenderId = _lstUser[account.Id.ToString()].user.id.Split(':')[0];
@@ -100,7 +100,7 @@ namespace ChatWhatsApp
                                 // message's StanzaId, joined by "[-|<=IdAlias=>|-]". For example,
                                 // "ABC" quoting "XYZ" gives "ABC[-|<=IdAlias=>|-]XYZ". A reply
                                 // needs both contextInfo and QuotedMessage present. Otherwise
-                                // BodyText stays the bare key id from line 73.
+                                // BodyText stays the bare key id set above.
                                 Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + message.message.extendedTextMessage.contextInfo.StanzaId;
                             }
                             break;
@@ -220,8 +220,8 @@ namespace ChatWhatsApp
                         {
                             // This check only turns a map-link text into the pin marker when the
                             // message comes from CRM and the agent id still carries the
-                            // "[-{=||=}-]" marker. The marker is stripped at line 533, so this
-                            // check has to run before that line.
+                            // "[-{=||=}-]" marker. The marker is stripped when Note is set below,
+                            // so this check has to run before that.
                             if (dariCRM && message.message.extendedTextMessage.text.Contains("https://maps.google.com/maps?q=") && AgentId.Contains("[-{=||=}-]"))
                             {
                                 Detail.Body = "📍";
@@ -239,7 +239,7 @@ namespace ChatWhatsApp
                     else if (Detail.BodyType == (int)ChatM.EBodyType.ACAudio)
                     {
                         // For audio, photo, video, document and sticker, this placeholder body is
-                        // set first. The download step at line 457 overwrites it when the media
+                        // set first. The download step below overwrites it when the media
                         // can be fetched. Under dariCRM, Body is left unset in both places.
                         Dictionary<string, object> MsgFile = new Dictionary<string, object>();
                         MsgFile.Add("Filename", "https://inbox.example/Inbox/img/image-not-found.jpg");
@@ -465,7 +465,7 @@ namespace ChatWhatsApp
                             // review_order, payment_status and payment_method turn the message
                             // into plain text with a Site.Inbox resource key. Even so, the
                             // MsgInteract JSON, holding only currency and reference id, is still
-                            // written to BodyHtml at line 446.
+                            // written to BodyHtml at the end of the interactive branch.
                             Detail.BodyType = (int)ChatM.EBodyType.ACText;
                             Detail.Body = message.message.interactiveMessage.body != null ? "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text : "Status: " + JDetail.order.status;
                             Logger.Debug("Send to : " + message.id.Split('@')[0] + " - " + Detail.Body);
