@@ -236,31 +236,31 @@ namespace ChatWhatsApp
                     }
                     else if(tipeMsg == "orderMessage")
                     {
-                        Dictionary<String, Object> MsgLokasi = new Dictionary<string, Object>();
+                        Dictionary<String, Object> MsgOrder = new Dictionary<string, Object>();
                         // A missing thumbnail is sent as an empty string. An empty result from the
                         // upload is treated as failure and replaced by a placeholder image record,
                         // so the record always has the same Filename/OriginalName/FileSize shape.
-                        string fottuur = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", message.message.orderMessage.thumbnail != null ? message.message.orderMessage.thumbnail : "", "", true);
-                        if(fottuur != "")
+                        string foto = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", message.message.orderMessage.thumbnail != null ? message.message.orderMessage.thumbnail : "", "", true);
+                        if(foto != "")
                         {
-                            MsgLokasi.Add("foto", fottuur);
+                            MsgOrder.Add("foto", foto);
                         }
                         else
                         {
-                            fottuur = JsonConvert.SerializeObject(new Dictionary<string, object> 
+                            foto = JsonConvert.SerializeObject(new Dictionary<string, object> 
                             { { "Filename", "https://id.obsalin.ai/Inbox/img/image-not-found.jpg" }, { "OriginalName", "" }, { "FileSize", "" } });
-                            MsgLokasi.Add("foto", fottuur);
+                            MsgOrder.Add("foto", foto);
                         }
                         // The amount arrives scaled by 1000; for example, "125000" becomes 125.
                         // double.Parse follows the current culture, and a null or non-numeric
                         // value throws into the inner catch.
                         double totalHarga = double.Parse(message.message.orderMessage.totalAmount1000);
                         totalHarga /= 1000;
-                        MsgLokasi.Add("harga", totalHarga);
-                        MsgLokasi.Add("uang", message.message.orderMessage.totalCurrencyCode);
-                        MsgLokasi.Add("jumlah", message.message.orderMessage.itemCount);
-                        MsgLokasi.Add("nama", message.message.orderMessage.orderTitle);
-                        Data.BodyHtml = JsonConvert.SerializeObject(MsgLokasi);
+                        MsgOrder.Add("harga", totalHarga);
+                        MsgOrder.Add("uang", message.message.orderMessage.totalCurrencyCode);
+                        MsgOrder.Add("jumlah", message.message.orderMessage.itemCount);
+                        MsgOrder.Add("nama", message.message.orderMessage.orderTitle);
+                        Data.BodyHtml = JsonConvert.SerializeObject(MsgOrder);
                     }
                     else if (tipeMsg == "productMessage")
                     {
@@ -299,26 +299,26 @@ namespace ChatWhatsApp
                     }
                     else if (tipeMsg == "interactiveMessage")
                     {
-                        Dictionary<string, Object> MsgLokasi = new Dictionary<string, Object>();
+                        Dictionary<string, Object> MsgInteract = new Dictionary<string, Object>();
                         // Only the first native-flow button is read. Both its params JSON and its
                         // name decide how the message is handled.
                         var paramsJson = message.message.interactiveMessage.nativeFlowMessage.buttons[0].buttonParamsJson;
                         dynamic JDetail = JsonConvert.DeserializeObject<dynamic>(paramsJson);
-                        MsgLokasi.Add("mata_uang", JDetail.currency);
-                        MsgLokasi.Add("id_pesanan", JDetail.reference_id);
+                        MsgInteract.Add("mata_uang", JDetail.currency);
+                        MsgInteract.Add("id_pesanan", JDetail.reference_id);
                         
                         if (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name == "review_and_pay")
                         {
                             var fotoUpload = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", message.message.interactiveMessage.header.jpegThumbnail != null ? message.message.interactiveMessage.header.jpegThumbnail : "", "", true);
                             if(fotoUpload != "")
                             {
-                                MsgLokasi.Add("foto", fotoUpload);
+                                MsgInteract.Add("foto", fotoUpload);
                             }
                             else
                             {
                                 fotoUpload = JsonConvert.SerializeObject(new Dictionary<string, object> 
                                 { { "Filename", "https://id.obsalin.ai/Inbox/img/image-not-found.jpg" }, { "OriginalName", "" }, { "FileSize", "" } });
-                                MsgLokasi.Add("foto", fotoUpload);
+                                MsgInteract.Add("foto", fotoUpload);
                             }
                             JObject orderDetail = JDetail.order;
                             if (orderDetail.ContainsKey("discount"))
@@ -327,17 +327,17 @@ namespace ChatWhatsApp
                                 // 150000 with offset 100 gives 1500. An offset of 0 gives infinity
                                 // or NaN rather than an exception.
                                 var orderData = (double)JDetail.order.discount.value / (double)JDetail.order.discount.offset;
-                                MsgLokasi.Add("diskon", orderData);
+                                MsgInteract.Add("diskon", orderData);
                             }
                             if (orderDetail.ContainsKey("shipping"))
                             {
                                 var orderData = (double)JDetail.order.shipping.value / (double)JDetail.order.shipping.offset;
-                                MsgLokasi.Add("ongkir", orderData);
+                                MsgInteract.Add("ongkir", orderData);
                             }
                             if (orderDetail.ContainsKey("tax"))
                             {
                                 var orderData = (double)JDetail.order.tax.value / (double)JDetail.order.tax.offset;
-                                MsgLokasi.Add("pajak", orderData);
+                                MsgInteract.Add("pajak", orderData);
                             }
                             List<Dictionary<string, Object>> lstProduk = new List<Dictionary<string, object>>();
                             string namaProduk = null;
@@ -359,12 +359,12 @@ namespace ChatWhatsApp
                             }
                             // Items are stored as a JSON string nested inside the outer JSON, so
                             // consumers have to parse it twice.
-                            MsgLokasi.Add("items", JsonConvert.SerializeObject(lstProduk));
-                            MsgLokasi.Add("nama_produk", namaProduk);
-                            MsgLokasi.Add("jumlah_produk", totalProduk);
-                            MsgLokasi.Add("status_order", JDetail.order.status);
+                            MsgInteract.Add("items", JsonConvert.SerializeObject(lstProduk));
+                            MsgInteract.Add("nama_produk", namaProduk);
+                            MsgInteract.Add("jumlah_produk", totalProduk);
+                            MsgInteract.Add("status_order", JDetail.order.status);
                             var orderValue = (double)JDetail.total_amount.value / (double)JDetail.total_amount.offset;
-                            MsgLokasi.Add("total_harga", orderValue);
+                            MsgInteract.Add("total_harga", orderValue);
                         }
                         else if (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name == "review_order")
                         {
@@ -427,17 +427,17 @@ namespace ChatWhatsApp
                         // For the review_order, payment_status and payment_method buttons, the map
                         // holds only currency and reference id. Other button names produce the
                         // same two-key map with the body type left at ACInteractive.
-                        Data.BodyHtml = JsonConvert.SerializeObject(MsgLokasi);
+                        Data.BodyHtml = JsonConvert.SerializeObject(MsgInteract);
                     }
                     else if (tipeMsg == "pollCreationMessageV3")
                     {
-                        Dictionary<string, Object> MsgLokasi = new Dictionary<string, Object>();
-                        MsgLokasi.Add("poll_name", message.message.pollCreationMessageV3.name);
+                        Dictionary<string, Object> MsgPolling = new Dictionary<string, Object>();
+                        MsgPolling.Add("poll_name", message.message.pollCreationMessageV3.name);
                         // Options are serialized as they are received, in whatever shape the poll
                         // model has.
-                        MsgLokasi.Add("poll_options", message.message.pollCreationMessageV3.options);
-                        MsgLokasi.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
-                        Data.BodyHtml = JsonConvert.SerializeObject(MsgLokasi);
+                        MsgPolling.Add("poll_options", message.message.pollCreationMessageV3.options);
+                        MsgPolling.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
+                        Data.BodyHtml = JsonConvert.SerializeObject(MsgPolling);
                     }
                     Data.Attachment = "[]";
                     Data.DataExcel = null;

@@ -298,31 +298,31 @@ namespace ChatWhatsApp
                     }
                     else if (Detail.BodyType == (int)ChatM.EBodyType.ACOrder)
                     {
-                        Dictionary<string, object> MsgLokasi = new Dictionary<string, object>();
+                        Dictionary<string, object> MsgOrder = new Dictionary<string, object>();
                         // When there is no thumbnail, an empty string is sent to the upload
                         // helper. An empty result is then replaced by a serialized placeholder, so
                         // "foto" holds either the helper's string or JSON text.
                         string file = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", message.message.orderMessage.thumbnail != null ? message.message.orderMessage.thumbnail : "", "", true);
                         if (file != "")
                         {
-                            MsgLokasi.Add("foto", file);
+                            MsgOrder.Add("foto", file);
                         }
                         else
                         {
                             file = JsonConvert.SerializeObject(new Dictionary<string, object> { { "Filename", "https://inbox.example/Inbox/img/image-not-found.jpg" }, { "OriginalName", "" }, { "FileSize", "" } });
-                            MsgLokasi.Add("foto", file);
+                            MsgOrder.Add("foto", file);
                         }
                         // The order total arrives as a string scaled by 1000, so it is divided
                         // back down. For example, "125000" becomes 125. double.Parse follows the
                         // current culture, and a non-numeric string throws into the inner catch.
                         double totalAmount1000 = double.Parse(message.message.orderMessage.totalAmount1000);
                         totalAmount1000 = totalAmount1000 / 1000;
-                        MsgLokasi.Add("harga", totalAmount1000);
-                        MsgLokasi.Add("uang", message.message.orderMessage.totalCurrencyCode);
-                        MsgLokasi.Add("jumlah", message.message.orderMessage.itemCount);
-                        MsgLokasi.Add("nama", message.message.orderMessage.orderTitle);
+                        MsgOrder.Add("harga", totalAmount1000);
+                        MsgOrder.Add("uang", message.message.orderMessage.totalCurrencyCode);
+                        MsgOrder.Add("jumlah", message.message.orderMessage.itemCount);
+                        MsgOrder.Add("nama", message.message.orderMessage.orderTitle);
 
-                        Data.BodyHtml = JsonConvert.SerializeObject(MsgLokasi);
+                        Data.BodyHtml = JsonConvert.SerializeObject(MsgOrder);
                     }
                     else if (Detail.BodyType == (int)ChatM.EBodyType.ACProduct)
                     {
