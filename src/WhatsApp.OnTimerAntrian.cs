@@ -51,7 +51,7 @@ namespace ChatWhatsApp
                         List<string> body = new List<string>() { campaignResult.Body };
                         List<IdNama> To = new List<IdNama>() { new IdNama(thisRabbit.ToId, thisRabbit.ToName) };
                         List<NoboxFile> attachments = new List<NoboxFile>();
-                        string imageCarousel = "";
+                        string mapLink = "";
                         step = 6; List<string> filePesan = new List<string>();
                         // Attachment holds a JSON array of UploadFile. Each file gets a public URL
                         // built from BaseUrl + "file/" + Filename. A missing OriginalName is
@@ -248,7 +248,7 @@ namespace ChatWhatsApp
                                 var textBody = campaignResult.Body.Split("[-{=||=}-]",StringSplitOptions.None);
                                 if (textBody.Count() > 0)
                                 {
-                                    imageCarousel = $"https://maps.google.com/maps?q={textBody[0]},{textBody[1]}&z=21";
+                                    mapLink = $"https://maps.google.com/maps?q={textBody[0]},{textBody[1]}&z=21";
                                 }
                             }
                             // Only a non-empty body is logged and sent as text, and this happens
@@ -259,9 +259,9 @@ namespace ChatWhatsApp
                                 {
                                     IdTo = thisRabbit.ToId,
                                     IdFrom = thisRabbit.Detail.ProcessBy.ToString(),
-                                    IdAgent = thisRabbit.Detail.Note == null ? "0" : (imageCarousel != "" ? thisRabbit.Detail.Note+"[-{=||=}-]": thisRabbit.Detail.Note),
+                                    IdAgent = thisRabbit.Detail.Note == null ? "0" : (mapLink != "" ? thisRabbit.Detail.Note+"[-{=||=}-]": thisRabbit.Detail.Note),
                                     IdPesan = msgQueue.Id,
-                                    Pesan = campaignResult.Body == "" ? filePesan.FirstOrDefault() : (imageCarousel != "" ? imageCarousel : campaignResult.Body),
+                                    Pesan = campaignResult.Body == "" ? filePesan.FirstOrDefault() : (mapLink != "" ? mapLink : campaignResult.Body),
                                     dariCRM = thisRabbit.Source == "OutboxCRM"
                                 });
                             }
@@ -273,7 +273,7 @@ namespace ChatWhatsApp
                             }
                             if (campaignResult.Body != "")
                             {
-                                await sendMessage(campaignResult.ProcessBy.ToString(), (imageCarousel != "" ? imageCarousel : campaignResult.Body), thisRabbit.ToId, "", "text");
+                                await sendMessage(campaignResult.ProcessBy.ToString(), (mapLink != "" ? mapLink : campaignResult.Body), thisRabbit.ToId, "", "text");
                             }
                             // Body is cleared on the shared CampaignResult, so the check below
                             // always passes whenever there are attachments. Attachments are logged

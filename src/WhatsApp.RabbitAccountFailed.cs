@@ -148,7 +148,7 @@ namespace ChatWhatsApp
 
         public static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
         public int ToolId = 1;
-        bool av(Account x) => x.Channel == ToolId;
+        bool IsThisChannel(Account x) => x.Channel == ToolId;
         public static DateTime lastEmail = DateTime.Now;
         public static int emailCount = 0;
         public static Serilog.Core.Logger Logger = null;
